@@ -58,7 +58,7 @@ namespace VisitorGroupTrackingExample
 
 		static string Names(System.Collections.Generic.IEnumerable<VisitorGroupCriterion> criteria)
 		{
-			return string.Join(", ", criteria.Select(c => c.TypeName.Split(',')[0].Split('.').Last()));
+			return string.Join(", ", criteria.Select(c => Type.GetType(c.TypeName).Name));
 		}
 	}
 }

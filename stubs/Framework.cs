@@ -17,10 +17,7 @@ namespace EPiServer.Framework
 	{
 		public ModuleDependencyAttribute(Type dependency)
 		{
-			Dependency = dependency;
 		}
-
-		public Type Dependency { get; private set; }
 	}
 
 	public interface IInitializableModule
