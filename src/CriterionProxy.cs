@@ -1,8 +1,8 @@
 /*
  * Wraps a criterion implementation and forwards every ICriterion call to it. It also records
  * whether IsMatch ran on the current thread and what it returned. The flags live in thread-local
- * named data slots that belong to this instance, so requests on different threads keep separate
- * results. After a role check, the interceptor reads Tested and Matched and then calls Reset.
+ * unnamed data slots that belong to this instance, so requests on different threads keep separate
+ * results. The interceptor calls Reset before a role check, and after it reads Tested and Matched.
  */
 using System;
 using System.Security.Principal;
@@ -23,10 +23,10 @@ namespace EPiServerVisitorGroupTracker
 			Criterion = criterion;
 			_implementation = implementation;
 
-			// A new Guid for each slot keeps slot names from colliding between instances, since a
-			// named slot can be allocated only once.
-			_testedValueDataSlot = Thread.AllocateNamedDataSlot(string.Format("{0}_Tested", Guid.NewGuid().ToString()));
-			_matchedValueDataSlot = Thread.AllocateNamedDataSlot(string.Format("{0}_Matched", Guid.NewGuid().ToString()));
+			// Unnamed slots cannot collide between instances and are freed once this proxy is
+			// collected.
+			_testedValueDataSlot = Thread.AllocateDataSlot();
+			_matchedValueDataSlot = Thread.AllocateDataSlot();
 			
 		}
 

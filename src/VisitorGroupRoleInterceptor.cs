@@ -3,7 +3,8 @@
  * proxies' per-thread flags into event data and raises VisitorGroupTested. The constructor reads
  * the role's private _criteria dictionary through reflection and swaps each enabled criterion for
  * a CriterionProxy, so the role's own evaluation passes through the proxies. The flags are reset
- * after each read so the next check on the same thread starts clean.
+ * before each check and after each read, so a check on the same thread starts clean even when an
+ * earlier one threw.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +47,14 @@ namespace EPiServerVisitorGroupTracker
 
 		public void Intercept(IInvocation invocation)
 		{
+			if (invocation.Method.Name == "IsInVirtualRole")
+			{
+				foreach (var proxy in this._criteriaProxies)
+				{
+					proxy.Reset();
+				}
+			}
+
 			// The target runs first, so ReturnValue and the proxies' flags are set before they are
 			// read.
 			invocation.Proceed();

@@ -17,6 +17,7 @@ namespace EPiServerVisitorGroupTracker
 	{
 		private Dictionary<string, VisitorGroupRole> _proxies = new Dictionary<string, VisitorGroupRole>();
 		private ReaderWriterLockSlim _syncLock = new ReaderWriterLockSlim();
+		private static ProxyGenerator _generator = new ProxyGenerator();
 
 		public VisitorGroupTrackingRoleRepository(EPiServer.Security.IVirtualRoleReplication replication, ICriterionEvents criterionEvents)
 			: base(replication, criterionEvents)
@@ -46,10 +47,9 @@ namespace EPiServerVisitorGroupTracker
 					_syncLock.EnterWriteLock();
 					try
 					{
-						ProxyGenerator generator = new ProxyGenerator();
 						// The proxy forwards each call to the base role as its target, so the
 						// interceptor sees every call.
-						virtualRoleProvider = (VisitorGroupRole)generator.CreateClassProxyWithTarget(
+						virtualRoleProvider = (VisitorGroupRole)_generator.CreateClassProxyWithTarget(
 							typeof(VisitorGroupRole),
 							virtualRoleProvider,
 							new VisitorGroupRoleInterceptor(virtualRoleProvider, visitorGroup));

@@ -147,6 +147,12 @@ namespace EPiServerVisitorGroupTracker.Tests
 			Assert.Equal(new[] { campaign }, _events[1].CriteriaNotMatched);
 			Assert.Equal(new[] { authenticated }, _events[1].CriteriaNotTested);
 			Assert.Equal(0, _events[0].VisitedPageReference.ID);
+
+			var recording = Criterion<RecordingCriterion>(0);
+			var faulty = Role(Save("Faulty", CriteriaOperator.And, true, Criterion<CampaignCriterion>(0), recording).Name);
+			Assert.Throws<InvalidOperationException>(() => Check(faulty, User("fault"), "campaign=winter"));
+			Assert.False(Check(faulty, User("alice")));
+			Assert.Equal(new[] { recording }, _events[2].CriteriaNotTested);
 		}
 
 		[Fact]
@@ -210,6 +216,7 @@ namespace EPiServerVisitorGroupTracker.Tests
 			Save("Evicted", CriteriaOperator.Or, true, campaign);
 			var second = Role("Evicted");
 			Assert.NotSame(first, second);
+			Assert.Same(first.GetType(), second.GetType());
 			Check(second, User("alice"));
 			Assert.Equal(new[] { campaign }, _events.Single().CriteriaNotMatched);
 
@@ -228,7 +235,15 @@ namespace EPiServerVisitorGroupTracker.Tests
 
 			public void Initialize(VisitorGroupCriterion criterion) { Calls.Add(criterion); }
 
-			public bool IsMatch(IPrincipal principal, HttpContextBase httpContext) { Calls.Add(principal); return true; }
+			public bool IsMatch(IPrincipal principal, HttpContextBase httpContext)
+			{
+				Calls.Add(principal);
+				if (principal.Identity.Name == "fault")
+				{
+					throw new InvalidOperationException();
+				}
+				return true;
+			}
 
 			public void Subscribe(ICriterionEvents criterionEvents) { Calls.Add("subscribe"); }
 
