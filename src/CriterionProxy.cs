@@ -36,7 +36,7 @@ namespace EPiServerVisitorGroupTracker
 			{
 				var val = Thread.GetData(this._testedValueDataSlot);
 				// A slot never set on this thread returns null, which reads as false.
-				return val is bool && ((bool)val == true);
+				return val is bool && (bool)val;
 			}
 			set
 			{
@@ -49,7 +49,7 @@ namespace EPiServerVisitorGroupTracker
 			get
 			{
 				var val = Thread.GetData(this._matchedValueDataSlot);
-				return val is bool && ((bool)val == true);
+				return val is bool && (bool)val;
 			}
 			set
 			{

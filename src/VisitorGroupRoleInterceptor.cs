@@ -96,7 +96,7 @@ namespace EPiServerVisitorGroupTracker
 				VisitorGroupTestedEventArgs arguments = new VisitorGroupTestedEventArgs()
 				{
 					VisitorGroup = this._visitorGroup,
-					CurrentPrincipal = (System.Security.Principal.IPrincipal)((object[])invocation.Arguments)[0],
+					CurrentPrincipal = (System.Security.Principal.IPrincipal)invocation.Arguments[0],
 					HttpContext = HttpContext.Current != null ? new HttpContextWrapper(HttpContext.Current) : null,
 					Matched = (bool)invocation.ReturnValue,
 					CriteriaMatched = criteriaMatched,
