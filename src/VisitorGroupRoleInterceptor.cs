@@ -34,12 +34,10 @@ namespace EPiServerVisitorGroupTracker
 			// Indexing by criterion.Id throws if an enabled criterion has no entry. Disabled
 			// criteria stay unwrapped, so they never appear in the event data.
 			var criteria = (Dictionary<System.Guid, ICriterion>)criteriaField.GetValue(role);
-			
-			var generator = new ProxyGenerator();
-			CriterionProxy proxy;
+
 			foreach (var criterion in visitorGroup.Criteria.Where(c => c.Enabled))
 			{
-				proxy = new CriterionProxy(criterion, criteria[criterion.Id]);
+				var proxy = new CriterionProxy(criterion, criteria[criterion.Id]);
 				this._criteriaProxies.Add(proxy);
 				criteria[criterion.Id] = proxy;
 			}

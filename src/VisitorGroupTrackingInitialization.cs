@@ -11,7 +11,6 @@ using EPiServer.Framework.Configuration;
 using EPiServer.Framework.Initialization;
 using EPiServer.Personalization.VisitorGroups;
 using EPiServer.Security;
-using IInterceptor = Castle.DynamicProxy.IInterceptor;
 
 namespace EPiServerVisitorGroupTracker
 {

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using Castle.DynamicProxy;
 using EPiServer.Personalization.VisitorGroups;
-using IInterceptor = Castle.DynamicProxy.IInterceptor;
 
 namespace EPiServerVisitorGroupTracker
 {
